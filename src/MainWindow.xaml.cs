@@ -8,6 +8,7 @@ using System.Reflection;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Media;
+using System.Windows.Media.Animation;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System.Security.Cryptography;
@@ -29,6 +30,7 @@ namespace RRlauncher
         public MainWindow()
         {
             InitializeComponent();
+            spinnerRotation.BeginAnimation(RotateTransform.AngleProperty, new DoubleAnimation(0, 360, TimeSpan.FromSeconds(1)) { RepeatBehavior = RepeatBehavior.Forever });
             AppDomain.CurrentDomain.AssemblyResolve += OnResolveAssembly;
 
             _installDir = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
@@ -165,13 +167,7 @@ namespace RRlauncher
 
                 if (launcherNeedsUpdate)
                 {
-                    UpdateStatus("Launcher updated - restarting...", Brushes.Yellow);
-                    
-                    string[] args = Environment.GetCommandLineArgs();
-                    string launcherArgs = args.Length > 1 ? string.Join(" ", args.Skip(1)) : "";
-                    
-                    Process.Start(Assembly.GetExecutingAssembly().Location, launcherArgs);
-                    System.Windows.Application.Current.Shutdown();
+                    await UpdateLauncherAndRestart();
                     return;
                 }
 
@@ -247,9 +243,6 @@ namespace RRlauncher
                     string localPath = ResolveInstallPath(filepath);
 
                     if (localPath == null)
-                        continue;
-
-                    if (filepath.Equals("RRlauncher.exe", System.StringComparison.OrdinalIgnoreCase))
                         continue;
 
                     if (!File.Exists(localPath))

@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace RRlauncher
+{
+    public partial class App : Application
+    {
+    }
+}
