@@ -308,8 +308,6 @@ namespace RRlauncher
                 current++;
                 UpdateStatus($"Downloading {filepath} ({current}/{missingFiles.Count})...", Brushes.Cyan);
 
-                System.Windows.MessageBox.Show("About to download: " + filepath);
-
                 string url = FilesUrl + filepath;
                 string localPath = ResolveInstallPath(filepath);
 
