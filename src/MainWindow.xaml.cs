@@ -193,7 +193,7 @@ namespace RRlauncher
             UpdateStatus("Updating launcher...", Brushes.Yellow);
             
             string tempLauncher = Path.Combine(Path.GetTempPath(), "RRlauncher_update.exe");
-            string downloadUrl = "https://downloads.example/install/revived/stable/files/RRlauncher.exe";
+            string downloadUrl = FilesUrl + "RRlauncher.exe";
             
             await DownloadFileAsync(downloadUrl, tempLauncher);
             
