@@ -120,9 +120,9 @@ namespace RRlauncher
 
                     if (missingOrChanged.Count > 0)
                     {
-                        bool needsQuickRepair = await CanQuickRepairFiles(remoteManifest, missingOrChanged);
+                        bool canQuickRepair = await CanQuickRepairFiles(remoteManifest, missingOrChanged);
 
-                        if (needsQuickRepair)
+                        if (canQuickRepair)
                         {
                             await DownloadMissingFiles(remoteManifest, missingOrChanged);
                         }
