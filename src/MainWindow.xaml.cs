@@ -128,7 +128,7 @@ namespace RRlauncher
                         }
                         else
                         {
-                            MessageBoxResult result = System.Windows.MessageBox.Show(
+                            MessageBoxResult result = MessageBox.Show(
                                 "Some game files are missing or corrupted and require a full repair.\n\n" +
                                 "This will re-download the entire game (~200MB).\n\n" +
                                 "Continue?",
@@ -143,7 +143,7 @@ namespace RRlauncher
                             }
                             else
                             {
-                                System.Windows.Application.Current.Shutdown();
+                                Application.Current.Shutdown();
                                 return;
                             }
                         }
@@ -177,14 +177,14 @@ namespace RRlauncher
             catch (Exception ex)
             {
                 UpdateStatus($"Error: {ex.Message}", Brushes.Red);
-                System.Windows.MessageBox.Show(
+                MessageBox.Show(
                     "Failed to update: " + ex.Message + "\n\n" +
                     "Try running as administrator or check your internet connection.",
                     "Update Error",
                     MessageBoxButton.OK,
                     MessageBoxImage.Error
                 );
-                System.Windows.Application.Current.Shutdown();
+                Application.Current.Shutdown();
             }
         }
 
@@ -224,7 +224,7 @@ namespace RRlauncher
                 UseShellExecute = false
             });
             
-            System.Windows.Application.Current.Shutdown();
+            Application.Current.Shutdown();
         }
 
         private async Task<List<string>> FindMissingFiles(JObject manifest)
@@ -408,10 +408,10 @@ namespace RRlauncher
                 {
                     string argString = string.Join(" ", args.Skip(1));
 
-                    if (argString.StartsWith("rikrevived:", System.StringComparison.OrdinalIgnoreCase))
+                    if (argString.StartsWith("rikrevived:", StringComparison.OrdinalIgnoreCase))
                     {
                         launcherArgs = argString.Substring("rikrevived:".Length);
-                        launcherArgs = System.Uri.UnescapeDataString(launcherArgs);
+                        launcherArgs = Uri.UnescapeDataString(launcherArgs);
                     }
                     else
                     {
@@ -429,11 +429,11 @@ namespace RRlauncher
                 };
 
                 Process.Start(psi);
-                System.Windows.Application.Current.Shutdown();
+                Application.Current.Shutdown();
             }
             catch (Exception ex)
             {
-                System.Windows.MessageBox.Show($"Failed to launch game: {ex.Message}", "Launch Error");
+                MessageBox.Show($"Failed to launch game: {ex.Message}", "Launch Error");
             }
         }
 
